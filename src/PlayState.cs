@@ -1,0 +1,16 @@
+namespace Weldebex.Radio;
+
+/// <summary>
+/// Member order sets the numeric values; reordering changes any stored integers.
+/// </summary>
+enum PlayState
+{
+    Idle,
+    Connecting,
+    Playing,
+    Buffering,
+    Reconnecting,
+    Paused,
+    Failed,
+    Finished
+}
