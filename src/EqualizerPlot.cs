@@ -53,7 +53,7 @@ internal sealed class EqualizerPlot(Brush accent, Brush ink, Brush muted, Brush 
         // The vertical scale is the largest curve magnitude rounded up to a multiple of 6 dB,
         // never below 12, e.g. a 13.1 dB peak gives ±18 dB.
         scale = Math.Max(12, 6 * Math.Ceiling(curve.Max(value => Math.Abs(value)) / 6));
-        var grid = new Pen(line, 1), zero = new Pen(muted, 1);
+        Pen grid = new Pen(line, 1), zero = new Pen(muted, 1);
         double dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         void Text(string text, Brush brush, Point point, bool center = false) {
             var formatted = new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight,

@@ -66,6 +66,14 @@ internal static class LocalPlaylist {
             .Select(track => track.StartsWith('#') ? $".\\{track}" : track);
         File.WriteAllLines(path, new[] { "#EXTM3U" }.Concat(entries), new UTF8Encoding(true));
     }
+
+    // Reads at most max bytes of the stream, so an oversized file cannot grow the result further.
+    internal static async Task<byte[]> ReadPrefix(Stream stream, int max, CancellationToken token) {
+        var buffer = new byte[max];
+        int read = await stream.ReadAtLeastAsync(buffer, max, false, token).ConfigureAwait(false);
+        Array.Resize(ref buffer, read);
+        return buffer;
+    }
 }
 
 // Delivers a launch's media paths to the running instance.
@@ -98,5 +106,28 @@ internal static class MediaLaunch {
         await pipe.WriteAsync(header, timeout.Token).ConfigureAwait(false);
         await pipe.WriteAsync(payload, timeout.Token).ConfigureAwait(false);
         await pipe.FlushAsync(timeout.Token).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Serves one launch at a time until the token is cancelled. A malformed or oversized message
+    /// is logged and dropped, and received paths are filtered again as if given on this command
+    /// line.
+    /// </summary>
+    internal static async Task Receive(Action<string[]> open, CancellationToken token, string? endpoint = null) {
+        while (true) {
+            using var pipe = new NamedPipeServerStream(endpoint ?? PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+            await pipe.WaitForConnectionAsync(token).ConfigureAwait(false);
+            try {
+                byte[] header = new byte[4];
+                await pipe.ReadExactlyAsync(header, token).ConfigureAwait(false);
+                int length = BinaryPrimitives.ReadInt32LittleEndian(header);
+                if (length is < 0 or > MaximumBytes) throw new InvalidDataException("Media message size.");
+                byte[] payload = new byte[length];
+                await pipe.ReadExactlyAsync(payload, token).ConfigureAwait(false);
+                open(MediaPaths(JsonSerializer.Deserialize<string[]>(payload) ?? []));
+            } catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException) {
+                Log.Write(ex);
+            }
+        }
     }
 }

@@ -33,7 +33,11 @@ public partial class PlayerWindow : Window
         if (refreshing) return; refreshing = true;
         try
         {
-            var loaded = await store.RefreshAsync(lifetime.Token);
+            // RefreshAsync throws InvalidDataException when every mirror failed or came back
+            // empty; that is the unavailable case, announced below like an empty result.
+            int loaded;
+            try { loaded = await store.RefreshAsync(lifetime.Token); }
+            catch (InvalidDataException ex) { Log.Write(ex); loaded = 0; }
             // Stops once the window is shutting down, so nothing is rendered and no message
             // appears after close.
             if (lifetime.IsCancellationRequested) return;
@@ -90,17 +94,17 @@ public partial class PlayerWindow : Window
     void EditStation(Station? existing)
     {
         var dialog = Dialog(existing is null ? T("Zender toevoegen", "Add station") : T("Zender bewerken", "Edit station"), out var panel, 545);
-        var name = Field(T("Naam", "Name"), existing?.Name ?? "", 140);
-        var url = Field(T("Stream-URL", "Stream URL"), existing?.Streams.FirstOrDefault() ?? "", 1200);
-        var alt = Field(T("Alternatieve stream-URL", "Alternate stream URL"), existing?.Streams.Skip(1).FirstOrDefault() ?? "", 1200);
-        var tags = Field(T("Genres", "Genres"), existing?.Tags ?? "", 220);
-        var region = Field(T("Regio", "Region"), existing?.Region ?? "", 160);
+        var editor = new StationEditorState { panel = panel, owner = this, dialog = dialog, existing = existing, logo = existing?.Logo ?? "" };
+        editor.name = editor.AddField(T("Naam", "Name"), existing?.Name ?? "", 140);
+        editor.url = editor.AddField(T("Stream-URL", "Stream URL"), existing?.Streams.FirstOrDefault() ?? "", 1200);
+        editor.alt = editor.AddField(T("Alternatieve stream-URL", "Alternate stream URL"), existing?.Streams.Skip(1).FirstOrDefault() ?? "", 1200);
+        editor.tags = editor.AddField(T("Genres", "Genres"), existing?.Tags ?? "", 220);
+        editor.region = editor.AddField(T("Regio", "Region"), existing?.Region ?? "", 160);
         // The two-character limit fits country codes. The default is NL except on the world page.
-        var country = Field(T("Landcode · bijvoorbeeld NL of US", "Country code · e.g. NL or US"), existing?.Country ?? (page == "world" ? "" : "NL"), 2);
-        var logo = existing?.Logo ?? "";
-        panel.Children.Add(ButtonFor(T("Lokaal logo kiezen", "Choose local artwork"), () => { var picker = new FileDialogs.OpenFileDialog { Filter = "PNG, JPEG of GIF|*.png;*.jpg;*.jpeg;*.gif" }; if (picker.ShowDialog(dialog) == true) logo = picker.FileName; }));
-        // The dialog stays open while the name or stream URL is blank.
-        var save = ButtonFor(T("Opslaan", "Save"), () => { if (name.Text.Trim().Length == 0 || url.Text.Trim().Length == 0) return; if (existing is null) store.Save(name.Text, url.Text, alt.Text, country.Text, region.Text, tags.Text, logo); else store.Update(existing, name.Text, url.Text, alt.Text, country.Text, region.Text, tags.Text, logo); dialog.DialogResult = true; }); save.IsDefault = true; panel.Children.Add(save);
+        editor.country = editor.AddField(T("Landcode · bijvoorbeeld NL of US", "Country code · e.g. NL or US"), existing?.Country ?? (page == "world" ? "" : "NL"), 2);
+        panel.Children.Add(ButtonFor(T("Lokaal logo kiezen", "Choose local artwork"), editor.ChooseLogo));
+        // The dialog stays open until the name and stream URLs are valid.
+        var save = ButtonFor(T("Opslaan", "Save"), editor.SaveStation); save.IsDefault = true; panel.Children.Add(save);
         // Reloads the selected station after an edit so the art and status show the new values.
         // When adding, existing is null, so this only applies if nothing is selected, and then
         // selected is null.

@@ -22,7 +22,7 @@ namespace Weldebex.Radio;
 public partial class PlayerWindow : Window
 {
     private static readonly string[] Themes = ["Neon Green", "Emerald Green", "Electric Blue", "Cyber Purple", "Amber Gold", "Pure Black", "Neon Red", "Custom Accent"];
-    private static readonly (string Dutch, string English, string Color, MediaColor Value)[] Backgrounds =
+    private static readonly (string Key, string Nl, string En, MediaColor Surface)[] Backgrounds =
     [
         ("Follow Accent", "Volgt accent", "Follow accent", Colors.Black),
         ("Forest", "Donkergroen", "Dark green", MediaColor.FromRgb(57, 255, 20)),
@@ -48,7 +48,7 @@ public partial class PlayerWindow : Window
     };
     private static readonly SolidColorBrush PlaylistGold = new(MediaColor.FromRgb(255, 203, 102));
     private sealed record PlaylistRow(string Number, string Title, string Format, string File);
-    private bool IsCurrentBackground((string Dutch, string English, string Color, MediaColor Value) entry) => entry.Dutch == P.BackgroundTheme;
+    private bool IsCurrentBackground((string Key, string Nl, string En, MediaColor Surface) entry) => entry.Key == P.BackgroundTheme;
     private void ToggleCompactClicked(object a, RoutedEventArgs b) => ToggleCompact();
     private void RaisePlayerClicked(object a, EventArgs b) => RaisePlayer();
     private void TogglePlayClicked(object a, EventArgs b) => TogglePlay();

@@ -147,7 +147,7 @@ public partial class PlayerWindow : Window
     {
         // The queue and the playing track are cleared first so nothing keeps playing from a tab
         // that is being removed.
-        if (queuedTrack?.Tab == tab)
+        if (queuedTrack?.Playlist == tab)
             queuedTrack = null;
         if (tab == playingPlaylist)
             StopLocalSelection();
@@ -313,7 +313,7 @@ public partial class PlayerWindow : Window
     void UpdatePlaylistSubtitle(PlaylistTab tab)
     {
         string text = $"{tab.Tracks.Count:N0} {T("nummers", "tracks")}";
-        if (queuedTrack is var queued && queued != null && queued.Value.Tab == tab)
+        if (queuedTrack is var queued && queued != null && queued.Value.Playlist == tab)
             text += "  ·  " + T("Volgende", "Next") + " " + Path.GetFileNameWithoutExtension(tab.Tracks[queued.Value.Index]);
         Subtitle.Text = text;
     }
@@ -358,7 +358,7 @@ public partial class PlayerWindow : Window
             NewPlaylist(Path.GetFileNameWithoutExtension(path), files, true);
             PlayLocalAt(0);
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Text.DecoderFallbackException)
+        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException or System.Text.DecoderFallbackException)
         {
             Log.Write(exception);
             MessageBox.Show(this,
@@ -417,7 +417,7 @@ public partial class PlayerWindow : Window
             tab.PlaybackPositions.Remove(removed);
         // Keeps the queued "next" track pointing at the same file: removing it clears the queue,
         // and removing a row above it shifts its index down by one.
-        if (queuedTrack is var queued && queued != null && queued.Value.Tab == tab)
+        if (queuedTrack is var queued && queued != null && queued.Value.Playlist == tab)
             this.queuedTrack = queued.Value.Index == index ? null
                 : (tab, queued.Value.Index > index ? queued.Value.Index - 1 : queued.Value.Index);
         // TrackIndex must keep naming the same track after the removal, then stays within
@@ -456,7 +456,7 @@ public partial class PlayerWindow : Window
         (tab.Tracks[index], tab.Tracks[target]) = (tab.Tracks[target], tab.Tracks[index]);
         // Swapping two rows also swaps the queued index and TrackIndex, so both keep following
         // their file.
-        if (queuedTrack is var queued && queued != null && queued.Value.Tab == tab)
+        if (queuedTrack is var queued && queued != null && queued.Value.Playlist == tab)
             queuedTrack = (tab, queued.Value.Index == index ? target
                 : queued.Value.Index == target ? index : queued.Value.Index);
         if (tab.TrackIndex == index)

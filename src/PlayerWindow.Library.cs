@@ -235,8 +235,9 @@ public partial class PlayerWindow : Window
         // deferred-render bookkeeping.
         if (layer is null) { DragDrop.DoDragDrop(tile, data, System.Windows.DragDropEffects.Move); return; }
         var ghost = new FavoriteDragAdorner(Root, tile, grip, Accent);
+        var pointer = new FavoriteDragState { ghost = ghost, owner = this };
         var opacity = tile.Opacity;
-        HoldPointer();
+        pointer.Follow();
         favoriteDrag = ghost;
         layer.Add(ghost);
         tile.GiveFeedback += Feedback;
@@ -253,10 +254,9 @@ public partial class PlayerWindow : Window
             if (libraryRenderDeferred) { libraryRenderDeferred = false; Dispatcher.BeginInvoke(RenderLibrary, System.Windows.Threading.DispatcherPriority.Background); }
         }
 
-        void HoldPointer() => ghost.SetPointerHoldingFile(true);
         void Feedback(object sender, GiveFeedbackEventArgs e)
         {
-            HoldPointer();
+            pointer.GiveFeedback(sender, e);
             Mouse.SetCursor(Cursors.None);
         }
     }

@@ -57,76 +57,6 @@ public partial class PlayerWindow : Window
     Windows.Media.SystemMediaTransportControls media;
     (string Track, string Art) mediaMetadata;
 
-    internal Grid Root;
-    internal RowDefinition FooterRow;
-    internal ColumnDefinition SideColumn;
-    internal Border Side;
-    internal Image BrandImage;
-    internal StackPanel BrandWords;
-    internal StackPanel Nav;
-    internal Grid TrackCoverFrame;
-    internal Image TrackCover;
-    internal Button TubeButton;
-    internal TubeLamp Lamp;
-    internal StackPanel TubeWords;
-    internal TextBlock TubeTitle;
-    internal TextBlock TubeStatus;
-    internal TextBlock VersionStamp;
-    internal Grid Main;
-    internal Grid Heading;
-    internal TextBlock PageTitle;
-    internal TextBlock Subtitle;
-    internal Button CompactButton;
-    internal Button FullButton;
-    internal Grid LibraryPane;
-    internal WrapPanel Filters;
-    internal ScrollViewer FavoritePlaylistStrip;
-    internal StackPanel FavoritePlaylistCards;
-    internal ScrollViewer TileScroll;
-    internal WrapPanel Tiles;
-    internal StationCatalogGrid StationGrid;
-    internal DockPanel Paging;
-    internal ScrollViewer SettingsPane;
-    internal StackPanel SettingsContent;
-    internal ScrollViewer EqualizerPane;
-    internal StackPanel EqualizerContent;
-    internal Grid PlaylistPane;
-    internal Button NewPlaylistTab;
-    internal ScrollViewer PlaylistTabScroll;
-    internal StackPanel PlaylistTabs;
-    internal WrapPanel PlaylistButtons;
-    internal ListBox LocalFiles;
-    internal TextBlock PlaylistDropHint;
-    internal Grid NowPane;
-    internal Grid NowDetails;
-    internal Border NowStationArtwork;
-    internal Image NowLogo;
-    internal TextBlock NowStation;
-    internal TextBlock NowTrack;
-    internal TextBlock NowQuality;
-    internal Border SpectrumFrame;
-    internal ContentControl SpectrumHost;
-    internal Image CircularLogo;
-    internal WrapPanel NowControls;
-    internal Border Footer;
-    internal Button FooterArtButton;
-    internal Image FooterArt;
-    internal TextBlock PlayerName;
-    internal TextBlock PlayerState;
-    internal Button Previous;
-    internal Button PlayButton;
-    internal Button Next;
-    internal Button ShuffleButton;
-    internal StackPanel FooterControls;
-    internal ContentControl MiniHost;
-    internal Button Mute;
-    internal Slider Volume;
-    internal Grid SeekPanel;
-    internal TextBlock SeekElapsed;
-    internal Slider SeekSlider;
-    internal TextBlock SeekTotal;
-    internal ContentControl FullHost;
-
     static string ColorHex(Color color) => $"#{color.R:X2}{color.G:X2}{color.B:X2}";
 
     /// <summary>Single-field colour picker with an always-visible hex value and a saturation spectrum.</summary>
@@ -160,8 +90,7 @@ public partial class PlayerWindow : Window
         // Shared re-entrancy guard for the plane, the hue slider, the hex box and the selector.
         // Each writes the others, so every cross-update sets this flag first; otherwise a change
         // would echo back and loop, or overwrite the value the user is editing.
-        var synchronizing = false;
-        var customColour = initial;
+        var state = new AccentPickerState { input = input, selector = selector, customIndex = customIndex, customColour = initial, sample = sample, plane = plane, hue = hue, commit = commit, picker = picker, trigger = trigger };
         var presets = new UniformGrid { Rows = 1 };
         foreach (var value in new[] { "#39FF14", "#41C8FF", "#C49AFF", "#FFCB63", "#FF304F", "#FF688E", "#F4F7F6" })
         {
@@ -179,138 +108,25 @@ public partial class PlayerWindow : Window
                 }
             };
             Tip(swatch, value);
-            swatch.Click += (_, _) => plane.Select(color);
+            swatch.Click += new SwatchState { color = color, picker = state }.Click;
             presets.Children.Add(swatch);
         }
         panel.Children.Add(presets);
         picker.Child = new Border { Background = Surface("FieldSurface"), BorderBrush = Accent, BorderThickness = new(1), CornerRadius = new(12), Padding = new(13), Child = panel };
+        // The current value is shown once at build, before any handler is hooked, so nothing is
+        // committed.
         plane.Select(initial);
         hue.Value = plane.Hue;
-
-        void SetColour(Color colour)
-        {
-            customColour = colour;
-            sample.Background = new SolidColorBrush(colour);
-            // While another control is driving the change, the hex box is left alone so that text
-            // typed there is not reformatted under the caret, for example "#abc" being rewritten
-            // while the user is still typing.
-            if (!synchronizing) input.Text = ColorHex(colour);
-            var custom = ColorHex(colour);
-            // The custom slot always holds the hex of the most recent colour; it is rewritten only
-            // when the text differs, which avoids raising a needless change on the selector.
-            if (selector.Items[customIndex] is not string item || item != custom)
-            {
-                selector.Items[customIndex] = custom;
-            }
-            // The custom slot is the last selector item, so the scan stops before it; a preset
-            // whose value equals the colour is selected instead of the custom entry. This assumes
-            // every other item parses as a colour.
-            for (var i = 0; i < selector.Items.Count - 1; i++)
-            {
-                if (ParseColor(selector.Items[i] as string)!.Value == colour)
-                {
-                    selector.SelectedIndex = i;
-                    return;
-                }
-            }
-            selector.SelectedIndex = customIndex;
-        }
-        trigger.Click += (_, _) =>
-        {
-            // The plane is reset to the last chosen colour before opening, so abandoned pointer
-            // moves from an earlier session do not carry over.
-            synchronizing = true;
-            plane.Select(customColour);
-            hue.Value = plane.Hue;
-            synchronizing = false;
-            picker.IsOpen = true;
-        };
-        picker.Opened += (_, _) => plane.Focus();
-        panel.PreviewKeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Escape)
-            {
-                picker.IsOpen = false;
-                trigger.Focus();
-                e.Handled = true;
-            }
-        };
-
-        void PointerChanged()
-        {
-            if (synchronizing) return;
-            synchronizing = true;
-            hue.Value = plane.Hue;
-            synchronizing = false;
-            SetColour(plane.Color);
-        }
-        // Runs once at build time so the sample, the hex box and the selector start in agreement
-        // with the initial colour.
-        PointerChanged();
-        selector.SelectionChanged += (_, _) =>
-        {
-            if (synchronizing) return;
-            // Choosing the custom entry only opens the picker; the colour is committed later from
-            // the hex box or a preset choice.
-            if (selector.SelectedIndex == customIndex)
-            {
-                picker.IsOpen = true;
-            }
-            else
-            {
-                var selected = ParseColor(selector.SelectedItem as string)!.Value;
-                picker.IsOpen = false;
-                synchronizing = true;
-                plane.Select(selected);
-                hue.Value = plane.Hue;
-                synchronizing = false;
-                SetColour(selected);
-                commit(selected);
-                trigger.Focus();
-            }
-        };
-        input.LostKeyboardFocus += (_, _) =>
-        {
-            if (synchronizing) return;
-            var colour = ParseColor(input.Text);
-            // Text that does not parse reverts the box to the last good colour, and nothing is
-            // committed.
-            if (colour is null) SetColour(customColour);
-            else
-            {
-                synchronizing = true;
-                plane.Select(colour.Value);
-                hue.Value = plane.Hue;
-                synchronizing = false;
-                SetColour(colour.Value);
-                commit(colour.Value);
-            }
-        };
-        // Live preview only: the colour is committed when focus leaves the box, not on each
-        // keystroke. Text that does not parse yet is ignored.
-        input.TextChanged += (_, _) =>
-        {
-            var colour = ParseColor(input.Text);
-            if (colour is null || synchronizing) return;
-            synchronizing = true;
-            plane.Select(colour.Value);
-            hue.Value = plane.Hue;
-            synchronizing = false;
-            SetColour(colour.Value);
-        };
-        plane.Changed += _ => PointerChanged();
-        hue.ValueChanged += (_, _) =>
-        {
-            // A plane with no width yet has no layout to map hue onto, so hue changes before the
-            // first measure are ignored.
-            if (synchronizing || plane.ActualWidth <= 0) return;
-            synchronizing = true;
-            // The hue comes from the slider while saturation and brightness are kept from the
-            // plane, so moving the hue keeps the pointer's position in the square.
-            plane.Select(AccentPlane.FromHsv(hue.Value, plane.Saturation, plane.Brightness));
-            synchronizing = false;
-            PointerChanged();
-        };
+        state.SyncInput();
+        trigger.Click += state.TogglePicker;
+        picker.Opened += state.PickerOpened;
+        panel.PreviewKeyDown += state.PickerKeyDown;
+        selector.SelectionChanged += state.SelectorChanged;
+        input.GotKeyboardFocus += state.InputFocusChanged;
+        input.LostKeyboardFocus += state.InputFocusChanged;
+        input.TextChanged += state.InputChanged;
+        plane.Changed += state.PlanePicked;
+        hue.ValueChanged += state.HueChanged;
         var line = new StackPanel { Orientation = Orientation.Horizontal };
         line.Children.Add(input);
         line.Children.Add(trigger);
@@ -335,20 +151,24 @@ public partial class PlayerWindow : Window
         var controls = new WrapPanel { Margin = new(0, 0, 0, 14) };
         var power = new Button { MinWidth = 98, Margin = new(0, 0, 8, 6) };
 
-        var presetValues = FactoryEq.Select(item => (item.Key, item.Value)).Concat(P.Presets.Select(item => (item.Key, item.Value))).ToArray();
+        var equalizer = new EqualizerState { owner = this, power = power, selectedPreset = selectedPreset ?? "" };
+        equalizer.presetValues = FactoryEq.Select(item => (item.Key, item.Value)).Concat(P.Presets.Select(item => (item.Key, item.Value))).ToArray();
         // Item 0 is a heading rather than a preset, so every preset index is offset by one against
         // presetValues.
-        var names = new[] { T("Voorinstellingen", "Presets") }.Concat(presetValues.Select(item => item.Item1));
-        // FindIndex returns -1 when no preset matches, so adding 1 gives item 0, the "Presets"
-        // heading; a match at n gives item n + 1.
-        var initialPreset = Array.FindIndex(presetValues, item => EqualizerResponse.Similar(item.Value, P.Eq)) + 1;
-        var preset = Combo(names, initialPreset);
+        var names = new[] { T("Voorinstellingen", "Presets") }.Concat(equalizer.presetValues.Select(item => item.Name));
+        // A preset just saved under a name is shown by that name; otherwise the first preset whose
+        // gains match is shown. FindIndex returns -1 when none matches, so adding 1 gives item 0,
+        // the "Presets" heading; a match at n gives item n + 1.
+        var initialPreset = Array.FindIndex(equalizer.presetValues, equalizer.IsSelectedPreset) is >= 0 and var named
+            ? named + 1
+            : Array.FindIndex(equalizer.presetValues, item => EqualizerResponse.Similar(item.Gains, P.Eq)) + 1;
+        var preset = equalizer.preset = Combo(names, initialPreset);
         preset.Style = (Style)Resources["StudioCombo"];
         preset.MinWidth = 120;
         Tip(preset, T("Equalizervoorinstelling", "Equalizer preset"));
         controls.Children.Add(power);
         controls.Children.Add(preset);
-        controls.Children.Add(ButtonFor(T("Opslaan als…", "Save as…"), SaveCurrentEqualizerPreset));
+        controls.Children.Add(ButtonFor(T("Opslaan als…", "Save as…"), equalizer.SavePreset));
         root.Children.Add(controls);
 
         var graph = new EqualizerPlot(Accent, AccentText, Muted, Line, Surface("InsetSurface"))
@@ -357,7 +177,7 @@ public partial class PlayerWindow : Window
             Height = 250,
             ClipToBounds = true
         };
-        eqPlot = graph;
+        eqPlot = equalizer.graph = graph;
         Tip(graph, T("Sleep een punt om een band te regelen", "Drag a point to adjust a band"));
         var plot = new Border
         {
@@ -370,20 +190,17 @@ public partial class PlayerWindow : Window
         };
         root.Children.Add(plot);
 
-        power.Click += (_, _) => P.EqualizerEnabled = !P.EqualizerEnabled;
+        power.Click += equalizer.PowerClicked;
         var faders = new UniformGrid { Rows = 1 };
-        var sliders = new Slider[P.Eq.Length];
-        var loadingPreset = false;
-        for (var i = 0; i < sliders.Length; i++)
+        equalizer.sliders = new Slider[P.Eq.Length];
+        for (var i = 0; i < equalizer.sliders.Length; i++)
         {
-            var index = i;
             var frequency = EqualizerResponse.Centers[i];
             var label = EqualizerPlot.FrequencyLabel(frequency);
             var fader = new StackPanel { Margin = new Thickness(1, 0, 1, 0) };
             var readout = Label("", 12, AccentText);
             readout.FontFamily = new FontFamily("Consolas");
             readout.HorizontalAlignment = HorizontalAlignment.Center;
-            Readout(P.Eq[i]);
             var slider = new Slider
             {
                 Name = $"EqualizerBand{i}",
@@ -400,57 +217,26 @@ public partial class PlayerWindow : Window
                 IsMoveToPointEnabled = true,
                 Margin = new(0, 5, 0, 5)
             };
-            sliders[i] = slider;
+            equalizer.sliders[i] = slider;
             Tip(slider, $"{frequency:N0} Hz (dB)");
-            slider.ValueChanged += (_, _) =>
-            {
-                P.Eq[index] = (float)slider.Value;
-                Readout((float)slider.Value);
-                // A manual slider move makes the preset choice stale, so it falls back to the
-                // heading. While a preset is loading, the flag keeps the chosen preset selected.
-                if (!loadingPreset) preset.SelectedIndex = 0;
-                graph.Invalidate();
-                SaveSoon();
-            };
+            var gain = new EqualizerBandState { readout = readout, slider = slider, index = i, equalizer = equalizer };
+            gain.ShowGain(P.Eq[i]);
+            slider.ValueChanged += gain.SliderChanged;
             var text = Label(label, 11, Muted);
             text.HorizontalAlignment = HorizontalAlignment.Center;
             fader.Children.Add(readout);
             fader.Children.Add(slider);
             fader.Children.Add(text);
             faders.Children.Add(fader);
-
-            void Readout(float gain) => readout.Text = gain.ToString("0.0", CultureInfo.InvariantCulture);
         }
         root.Children.Add(faders);
 
         // The plot writes through the slider, so a drag on the plot follows the same save, readout
         // and preset-reset path as a slider move.
-        graph.BandChanged += (index, gain) => sliders[index].Value = gain;
-        controls.Children.Add(ButtonFor(T("Reset naar 0 dB", "Reset to 0 dB"), () =>
-        {
-            for (var i = 0; i < P.Eq.Length; i++)
-            {
-                P.Eq[i] = 0;
-                sliders[i].Value = 0;
-            }
-            graph.Invalidate();
-            preset.SelectedIndex = 0;
-            SaveSoon();
-        }));
-        preset.SelectionChanged += (_, _) =>
-        {
-            // Index 0 is the heading and carries no values, so it is ignored.
-            if (loadingPreset || preset.SelectedIndex <= 0) return;
-            var values = presetValues[preset.SelectedIndex - 1].Value;
-            loadingPreset = true;
-            // Writing each slider also stores the gain in P.Eq through the slider's handler. This
-            // assumes every preset has at least as many values as there are bands.
-            for (var i = 0; i < sliders.Length; i++) sliders[i].Value = values[i];
-            loadingPreset = false;
-            graph.Invalidate();
-            SaveSoon();
-        };
-        UpdateEqResponse(EqualizerResponseMode.Combined);
+        graph.BandChanged += equalizer.SetBand;
+        controls.Children.Add(ButtonFor(T("Reset naar 0 dB", "Reset to 0 dB"), equalizer.Reset));
+        preset.SelectionChanged += equalizer.PresetChanged;
+        equalizer.Refresh();
     }
 
     PlaylistTab CurrentPlaylist => P.Playlists.First(tab => tab.Id == P.SelectedPlaylist);
@@ -527,21 +313,12 @@ public partial class PlayerWindow : Window
 
     void EnablePlaylistDrop(UIElement target, PlaylistTab playlist = null)
     {
+        var drop = new DropTargetState { playlist = playlist, owner = this };
         target.AllowDrop = true;
-        target.PreviewDragEnter += OverMusic;
-        target.PreviewDragOver += OverMusic;
-        target.PreviewDragLeave += (_, _) => FavoriteDrag?.Clear();
-        target.PreviewDrop += (_, e) =>
-        {
-            // Audio files take priority; favourite drops are tried only when no audio file was
-            // added.
-            if (AddDroppedMusic(e.Data, playlist) > 0)
-            {
-                e.Handled = true;
-                return;
-            }
-            if (TryAddDroppedFavorite(e, playlist)) e.Handled = true;
-        };
+        target.PreviewDragEnter += drop.DragOver;
+        target.PreviewDragOver += drop.DragOver;
+        target.PreviewDragLeave += drop.DragLeave;
+        target.PreviewDrop += drop.Drop;
     }
 
     static string[] DroppedFiles(IDataObject data) =>

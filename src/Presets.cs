@@ -65,7 +65,7 @@ public sealed class Profile
     public String? Language { get; set; }
     public String Theme { get; set; } = "light";
     public String Accent { get; set; } = "blue";
-    public String BackgroundTheme { get; set; } = LibraryIndex.BuiltIn;
+    public String BackgroundTheme { get; set; } = "Follow Accent";
     public String? CustomBackground { get; set; }
     public String Mode { get; set; } = "none";
     public String Page { get; set; } = "nl";
@@ -102,7 +102,7 @@ public sealed class Profile
     /// <summary>
     /// One gain per equalizer band, so the array length follows the band table.
     /// </summary>
-    public Single[] Eq { get; set; } = new Single[LibraryIndex.EqBands.Length];
+    public Single[] Eq { get; set; } = new Single[EqualizerResponse.Centers.Length];
     public Dictionary<String, Single[]> Presets { get; set; } = [];
     public List<Group> Groups { get; set; } = [];
     public List<String> Recent { get; set; } = [];

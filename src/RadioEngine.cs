@@ -133,7 +133,7 @@ internal sealed partial class RadioEngine : IAsyncDisposable
         finally { System.Threading.Monitor.Exit(sync); }
     }
 
-    internal (PlayState State, double Seconds)? FileCheckpoint(string path)
+    internal (PlayState State, double Position)? FileCheckpoint(string path)
     {
         lock (sync)
         {

@@ -113,7 +113,9 @@ public sealed class Store
         // Keeps Dutch stations, ids already known from the bundled or downloaded lists, favourited
         // ids, and directory entries created at least a year before now.
         bool Accept(Station s)=>s.Country=="NL"||known.Contains(s.Id)||saved.Contains(s.Id)||EstablishedDirectoryEntry(s.Id,cutoff);
-        foreach(var mirror in Mirrors)
+        // WELDEBEX_DIRECTORY_URL, when set, names one directory base URL that replaces the public
+        // mirrors, such as a local copy of the directory.
+        foreach(var mirror in Environment.GetEnvironmentVariable("WELDEBEX_DIRECTORY_URL") is {Length:>0} directory?[directory]:Mirrors.Select(host=>"https://"+host))
         {
             try
             {
@@ -126,6 +128,7 @@ public sealed class Store
                 // catalog with nothing.
                 if(all.Length==0) continue;
                 Write(Path.Combine(root,"catalog.json"),all);
+                downloaded.Clear();downloaded.AddRange(all);
                 return all.Length;
             }
             catch(Exception ex) when(ex is HttpRequestException or JsonException){Log.Write(ex);}
@@ -153,6 +156,6 @@ public sealed class Store
         return timestamp<=(cutoff-origin).Ticks;
     }
     static async Task<Station[]> Fetch(string mirror,string route,CancellationToken token)
-    {using var request=new HttpRequestMessage(HttpMethod.Get,$"https://{mirror}/json/stations/{route}&hidebroken=true&order=votes&reverse=true");request.Headers.UserAgent.ParseAdd("WELDEBEX-WebRadio/1.0");using var response=await Http.SendAsync(request,token);response.EnsureSuccessStatusCode();var rows=JsonSerializer.Deserialize<Entry[]>(await response.Content.ReadAsStringAsync(token),Json)??[];return rows.Select(r=>Clean(new(r.Stationuuid,r.Name,r.Countrycode,r.State,r.Tags,new[]{r.Url_Resolved,r.Url},"",r.Codec,r.Bitrate,r.Favicon,r.Homepage))).Where(Valid).DistinctBy(x=>x.Id).ToArray();}
+    {using var request=new HttpRequestMessage(HttpMethod.Get,$"{mirror}/json/stations/{route}&hidebroken=true&order=votes&reverse=true");request.Headers.UserAgent.ParseAdd("WELDEBEX-WebRadio/1.0");using var response=await Http.SendAsync(request,token);response.EnsureSuccessStatusCode();var rows=JsonSerializer.Deserialize<Entry[]>(await response.Content.ReadAsStringAsync(token),Json)??[];return rows.Select(r=>Clean(new(r.Stationuuid,r.Name,r.Countrycode,r.State,r.Tags,new[]{r.Url_Resolved,r.Url},"",r.Codec,r.Bitrate,r.Favicon,r.Homepage))).Where(Valid).DistinctBy(x=>x.Id).ToArray();}
     sealed record Entry(string Stationuuid,string Name,string Countrycode,string State,string Tags,string Url,string Url_Resolved,string Codec,int Bitrate,string Favicon,string Homepage);
 }

@@ -22,7 +22,7 @@ static class TrackArtwork
     {
         var embedded = await Embedded(track, token);
         if (embedded != null || !string.Equals(
-            LocalPlaylist.Kind(track), "ape", StringComparison.Ordinal))
+            LocalPlaylist.Demuxer(track), "ape", StringComparison.Ordinal))
             return embedded;
 
         var directory = Path.GetDirectoryName(track);
