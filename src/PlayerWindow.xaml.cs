@@ -88,8 +88,8 @@ public partial class PlayerWindow : Window
         panel.Children.Add(band);
 
         // The state holds the shared re-entrancy guard for the plane, the hue slider, the hex box
-        // and the selector. Each writes the others, so every cross-update sets this flag first; otherwise a change
-        // would echo back and loop, or overwrite the value the user is editing.
+        // and the selector. Each writes the others, so every cross-update sets this flag first;
+        // otherwise a change would echo back and loop, or overwrite the value the user is editing.
         var state = new AccentPickerState { input = input, selector = selector, customIndex = customIndex, customColour = initial, sample = sample, plane = plane, hue = hue, commit = commit, picker = picker, trigger = trigger };
         var presets = new UniformGrid { Rows = 1 };
         foreach (var value in new[] { "#39FF14", "#41C8FF", "#C49AFF", "#FFCB63", "#FF304F", "#FF688E", "#F4F7F6" })
