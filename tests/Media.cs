@@ -58,14 +58,17 @@ static class Media
         }
     }
 
-    internal static string ClosedUrl()
+    /// <summary>A loopback port that nothing listens on once this returns.</summary>
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        return $"http://127.0.0.1:{port}/stream";
+        return port;
     }
+
+    internal static string ClosedUrl() => $"http://127.0.0.1:{FreePort()}/stream";
 }
 
 /// <summary>A station on 127.0.0.1 that loops an MP3 with an ICY title in every metadata block.</summary>

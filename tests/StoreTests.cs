@@ -130,10 +130,7 @@ public sealed class DirectoryRefreshTests : IDisposable
     {
         var file = Path.Combine(folder, "entries.json");
         File.WriteAllText(file, JsonSerializer.Serialize(entries));
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = Media.FreePort();
         server = Process.Start("python3", [Path.Combine(AppContext.BaseDirectory, "stubs", "radio-browser", "server.py"), port.ToString(), file]);
         await Media.Until(() =>
         {
@@ -174,7 +171,7 @@ public sealed class DirectoryRefreshTests : IDisposable
         var catalog = Path.Combine(folder, "catalog.json");
         File.WriteAllText(catalog, """[{ "id": "old", "name": "Old Station", "country": "NL", "region": "", "tags": "", "streams": ["https://example.org/old.mp3"] }]""");
         var store = new Store(folder);
-        Environment.SetEnvironmentVariable("WELDEBEX_DIRECTORY_URL", Media.ClosedUrl().Replace("/stream", ""));
+        Environment.SetEnvironmentVariable("WELDEBEX_DIRECTORY_URL", $"http://127.0.0.1:{Media.FreePort()}");
         await Assert.ThrowsAsync<InvalidDataException>(() => store.RefreshAsync(CancellationToken.None));
         Assert.Contains("Old Station", File.ReadAllText(catalog));
         Assert.Contains(store.All(), station => station.Id == "old");
