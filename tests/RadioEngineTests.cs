@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+
 namespace Weldebex.Radio.Tests;
 
 /// <summary>
@@ -12,9 +15,13 @@ public sealed class RadioEngineTests
     public async Task PlaysTheSecondStreamAfterTheFirstFailsWithItsIcyTitle()
     {
         using var station = new IcyStation(Media.Tone(440, 4), "Artist - Song");
+        // The first URL takes the connection (the kernel accepts it) and never answers.
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
         await using var engine = new RadioEngine();
-        engine.Play(Station(Media.ClosedUrl(), station.Url), -1, 1500);
-        await Media.Until(() => engine.Status is { State: PlayState.Playing, Track: "Artist - Song" });
+        engine.Play(Station($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/stream", station.Url), -1, 1500);
+        // The decoder's 10 s read timeout ends the silent URL before the next is tried.
+        await Media.Until(() => engine.Status is { State: PlayState.Playing, Track: "Artist - Song" }, 25);
         Assert.Equal((station.Url, "mp3", 44100, 2), (engine.Status.Url, engine.Status.Codec, engine.Status.Rate, engine.Status.Channels));
         engine.Stop();
         Assert.Equal(PlayState.Idle, engine.Status.State);
