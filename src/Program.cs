@@ -20,9 +20,12 @@ static class Program
             return;
         }
         var application = new Application();
-        var window = new PlayerWindow(new Store(), paths);
+        PlayerWindow? window = null;
         using var listening = new CancellationTokenSource();
-        _ = MediaLaunch.Receive(received => window.Dispatcher.InvokeAsync(() => { window.RaisePlayer(); window.OpenMedia(received); }), listening.Token);
+        // Listening starts before the window loads the store, so a launch in that time is not
+        // lost: its paths wait in the dispatcher's queue, which runs only once Run has the window.
+        _ = MediaLaunch.Receive(received => application.Dispatcher.InvokeAsync(() => { window!.RaisePlayer(); window.OpenMedia(received); }), listening.Token);
+        window = new PlayerWindow(new Store(), paths);
         application.Run(window);
         listening.Cancel();
     }
