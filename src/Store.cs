@@ -131,7 +131,9 @@ public sealed class Store
                 downloaded.Clear();downloaded.AddRange(all);
                 return all.Length;
             }
-            catch(Exception ex) when(ex is HttpRequestException or JsonException){Log.Write(ex);}
+            // A mirror slower than the client's timeout gives a TaskCanceledException around a
+            // TimeoutException; that is a failed mirror, unlike the caller's own cancellation.
+            catch(Exception ex) when(ex is HttpRequestException or JsonException or TaskCanceledException{InnerException:TimeoutException}){Log.Write(ex);}
         }
         // Reached only when every mirror failed or returned no stations; the previous catalog.json
         // is left untouched.

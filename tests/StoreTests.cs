@@ -173,6 +173,11 @@ public sealed class DirectoryRefreshTests : IDisposable
         var store = new Store(folder);
         Environment.SetEnvironmentVariable("WELDEBEX_DIRECTORY_URL", $"http://127.0.0.1:{Media.FreePort()}");
         await Assert.ThrowsAsync<InvalidDataException>(() => store.RefreshAsync(CancellationToken.None));
+        // A mirror that takes the connection and never answers fails at the client's timeout too.
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        Environment.SetEnvironmentVariable("WELDEBEX_DIRECTORY_URL", $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}");
+        await Assert.ThrowsAsync<InvalidDataException>(() => store.RefreshAsync(CancellationToken.None));
         Assert.Contains("Old Station", File.ReadAllText(catalog));
         Assert.Contains(store.All(), station => station.Id == "old");
     }
