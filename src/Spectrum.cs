@@ -20,7 +20,9 @@ sealed class Spectrum : FrameworkElement
 	readonly double[,] smooth = new double[2, 256], peak = new double[2, 256];
 	readonly double[] rms = new double[2];
 	readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
-	TimeSpan last; double renderCost; int samples, channels, lastBands;
+	// Channels starts at 1, as ReadSignal reports at least, so a render before the first read
+	// still gives the waveform a step above zero.
+	TimeSpan last; double renderCost; int samples, channels = 1, lastBands;
 	bool subscribed, wasLive;
 	Color accent = Color.FromRgb(57, 255, 20);
 	SolidColorBrush ink, dim, glow; Pen grid, trace, halo;
