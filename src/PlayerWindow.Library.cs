@@ -257,6 +257,8 @@ public partial class PlayerWindow : Window
         void Feedback(object sender, GiveFeedbackEventArgs e)
         {
             pointer.GiveFeedback(sender, e);
+            // The drag's default cursors would replace the hidden one, so they are turned off.
+            e.UseDefaultCursors = false; e.Handled = true;
             Mouse.SetCursor(Cursors.None);
         }
     }
