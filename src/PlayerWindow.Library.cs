@@ -129,7 +129,7 @@ public partial class PlayerWindow : Window
         // visible to the cards that are on screen.
         if (sender is not StackPanel panel || panel.Tag is not CancellationTokenSource rowArtworkPage) return;
         rowArtworkPage.Cancel(); rowArtworkPage.Dispose(); panel.Tag = null;
-        visible.RemoveAll(card => card.Item1.Parent == panel);
+        visible.RemoveAll(card => card.Frame.Parent == panel);
         panel.Children.Clear();
     }
     void PageBy(int change) { pageIndex += change; RenderLibrary(); }

@@ -97,7 +97,7 @@ public partial class PlayerWindow
     private readonly DispatcherTimer statusTimer = new() { Interval = TimeSpan.FromMilliseconds(320) };
     private readonly DispatcherTimer saveTimer = new() { Interval = TimeSpan.FromMilliseconds(450) };
     private readonly Dictionary<string, ImageSource> logos = new();
-    private readonly List<(Border, TextBlock, Station)> visible = new();
+    private readonly List<(Border Frame, TextBlock Heart, Station Station)> visible = new();
     private AudioStatus lastAudio = new(PlayState.Idle, "", "", 0, 0, 0, "", 0, 0, null);
     private string page = "nl";
     private string query = "";
@@ -323,7 +323,7 @@ public partial class PlayerWindow
             // The leftover width is spread across the cards. Example: width 700 gives 3 columns
             // and cards of floor(233.33) - 9 = 224 px.
             fittedCardWidth = Math.Max(1, Math.Floor(width / columns) - 9);
-            foreach (var card in visible) card.Item1.Width = fittedCardWidth;
+            foreach (var card in visible) card.Frame.Width = fittedCardWidth;
             if (ContinuousLibrary)
             {
                 if (columns == catalogColumns) return;

@@ -29,7 +29,7 @@ using WSize = System.Windows.Size;
 using WBrushes = System.Windows.Media.Brushes;
 using WColor = System.Windows.Media.Color;
 using WColors = System.Windows.Media.Colors;
-namespace Weldebex.Radio{public partial class PlayerWindow:Window,IComponentConnector,IStyleConnector{bool RememberLocalPlayback(){var status=playingPlaylist;if(status!=null&&localPath is{} path&&status.Tracks.Contains(path,LocalPlaylist.PathComparer)&&audio.FileCheckpoint(path) is{} checkpoint){var paused=checkpoint.State==PlayState.Paused;var paused2=status.ResumePaused!=paused;status.ResumePaused=paused;if(checkpoint.State==PlayState.Finished||checkpoint.Position<=0)return status.PlaybackPositions.Remove(path)|paused2;if(status.PlaybackPositions.GetValueOrDefault(path)==checkpoint.Position)return paused2;status.PlaybackPositions[path]=checkpoint.Position;return true;}return false;}
+namespace Weldebex.Radio{public partial class PlayerWindow:Window,IComponentConnector,IStyleConnector{bool RememberLocalPlayback(){var playlist=playingPlaylist;if(playlist!=null&&localPath is{} path&&playlist.Tracks.Contains(path,LocalPlaylist.PathComparer)&&audio.FileCheckpoint(path) is{} checkpoint){var paused=checkpoint.State==PlayState.Paused;var pausedChanged=playlist.ResumePaused!=paused;playlist.ResumePaused=paused;if(checkpoint.State==PlayState.Finished||checkpoint.Position<=0)return playlist.PlaybackPositions.Remove(path)|pausedChanged;if(playlist.PlaybackPositions.GetValueOrDefault(path)==checkpoint.Position)return pausedChanged;playlist.PlaybackPositions[path]=checkpoint.Position;return true;}return false;}
 /// <summary>
 /// Saves a checkpoint at most once every 5 seconds while the play state stays the same, but right
 /// away when the state differs from the last one seen. A save only happens when
@@ -42,9 +42,9 @@ void CheckpointLocalPlayback(PlayState state){if(playingPlaylist==null)return;va
 /// show where the track stood. ResumePaused is then forced to true, so a stopped playlist comes
 /// back paused and does not start playing by itself.
 /// </summary>
-void StopPlayback(){RememberLocalPlayback();if(playingPlaylist is{} status){status.ResumePaused=true;SaveSoon();}audio.Stop();Tick(true);}
+void StopPlayback(){RememberLocalPlayback();if(playingPlaylist is{} playlist){playlist.ResumePaused=true;SaveSoon();}audio.Stop();Tick(true);}
 void ClearLocalSelection(){localPath=null;playingPlaylist=null;P.ResumePlaylist=false;}
-void RestartCurrent(){if(playingPlaylist is{} status)PlayLocalAt(status.TrackIndex,1,status,false);else if(selected!=null)Play(selected);}
+void RestartCurrent(){if(playingPlaylist is{} playlist)PlayLocalAt(playlist.TrackIndex,1,playlist,false);else if(selected!=null)Play(selected);}
 /// <summary>
 /// Unknown theme names fall through to the default accent, and an unparsable custom accent falls
 /// back to 57,255,20. When the background key is missing or is "Follow Accent", the surface tint
@@ -88,7 +88,7 @@ void UpdateSpectrumTips(){var names=store.English?ModeEn:ModeNl;var tip=names[Mo
 /// </summary>
 void SetSpectrumMode(int index){P.Mode=Spectrum.Modes[index];CircularLogo.Visibility=localPath==null&&P.Mode=="Circular"?Visibility.Visible:Visibility.Collapsed;foreach(var modes in new[]{nowModes,settingsModes,fullscreenModes})if(modes!=null&&modes.SelectedIndex!=index)modes.SelectedIndex=index;
 // The fullscreen host's Image copies the main logo's visibility so the two views agree.
-spectrum.InvalidateVisual();mini.InvalidateVisual();if(FullHost.Content is Grid fullResult)foreach(UIElement child in fullResult.Children){if(child is Spectrum visual)visual.InvalidateVisual();else if(child is Image logo)logo.Visibility=CircularLogo.Visibility;}UpdateSpectrumTips();SaveSoon();}
+spectrum.InvalidateVisual();mini.InvalidateVisual();if(FullHost.Content is Grid fullGrid)foreach(UIElement child in fullGrid.Children){if(child is Spectrum visual)visual.InvalidateVisual();else if(child is Image logo)logo.Visibility=CircularLogo.Visibility;}UpdateSpectrumTips();SaveSoon();}
 void BuildNowControls(){NowControls.Children.Clear();NowControls.Children.Add(nowModes=ModeSelector());NowControls.Children.Add(ButtonFor(T("Spectrum beeldvullend","Fullscreen spectrum"),ToggleFull));
 NowControls.Children.Add(ButtonFor(T("Stop","Stop"),StopPlayback));NowControls.Children.Add(ButtonFor(T("Slaaptimer","Sleep timer"),ConfigureSleep));NowControls.Children.Add(ButtonFor(T("Radioalarm","Radio alarm"),ConfigureAlarm));CircularLogo.Visibility=localPath==null&&P.Mode=="Circular"?Visibility.Visible:Visibility.Collapsed;}
 void BuildSettings(){SettingsContent.Children.Clear();

@@ -49,11 +49,11 @@ public partial class PlayerWindow : Window
     private static readonly SolidColorBrush PlaylistGold = new(MediaColor.FromRgb(255, 203, 102));
     private sealed record PlaylistRow(string Number, string Title, string Format, string File);
     private bool IsCurrentBackground((string Key, string Nl, string En, MediaColor Surface) entry) => entry.Key == P.BackgroundTheme;
-    private void ToggleCompactClicked(object a, RoutedEventArgs b) => ToggleCompact();
-    private void RaisePlayerClicked(object a, EventArgs b) => RaisePlayer();
-    private void TogglePlayClicked(object a, EventArgs b) => TogglePlay();
-    private void NextClicked(object a, EventArgs b) => Step(1);
-    private void ExitClicked(object a, EventArgs b) => Close();
+    private void ToggleCompactClicked(object sender, RoutedEventArgs e) => ToggleCompact();
+    private void RaisePlayerClicked(object sender, EventArgs e) => RaisePlayer();
+    private void TogglePlayClicked(object sender, EventArgs e) => TogglePlay();
+    private void NextClicked(object sender, EventArgs e) => Step(1);
+    private void ExitClicked(object sender, EventArgs e) => Close();
     private static bool IsRestoreButton(Button button) => Equals(button.Tag, "restore");
 
     private sealed class DropTargetState
@@ -75,7 +75,7 @@ public partial class PlayerWindow : Window
             if (owner.page == "playlist") owner.LocalFiles.BorderBrush = accepted ? owner.Accent : owner.Line;
             e.Handled = true;
         }
-        public void DragLeave(object a, DragEventArgs b) => owner.LocalFiles.BorderBrush = owner.Line;
+        public void DragLeave(object sender, DragEventArgs e) => owner.LocalFiles.BorderBrush = owner.Line;
         public void Drop(object sender, DragEventArgs e)
         {
             // When the source does not allow copying, nothing is added and the drop reports no
@@ -130,25 +130,25 @@ public partial class PlayerWindow : Window
             commit(color);
             synchronizing = false;
         }
-        public void TogglePicker(object a, RoutedEventArgs b) => picker.IsOpen = !picker.IsOpen;
-        public void PickerOpened(object a, EventArgs b) => plane.Focus();
-        public void PickerKeyDown(object a, KeyEventArgs e)
+        public void TogglePicker(object sender, RoutedEventArgs e) => picker.IsOpen = !picker.IsOpen;
+        public void PickerOpened(object sender, EventArgs e) => plane.Focus();
+        public void PickerKeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key != Key.Escape) return;
             picker.IsOpen = false;
             trigger.Focus();
             e.Handled = true;
         }
-        public void SelectorChanged(object a, SelectionChangedEventArgs b) => SyncInput();
-        public void InputFocusChanged(object a, KeyboardFocusChangedEventArgs b) => SyncInput();
-        public void InputChanged(object a, TextChangedEventArgs b)
+        public void SelectorChanged(object sender, SelectionChangedEventArgs e) => SyncInput();
+        public void InputFocusChanged(object sender, KeyboardFocusChangedEventArgs e) => SyncInput();
+        public void InputChanged(object sender, TextChangedEventArgs e)
         {
             // Text that does not parse as a colour is left alone, so partial input like "#3A"
             // changes nothing until it is complete.
             if (ParseColor(input.Text) is MediaColor color) Apply(color, false);
         }
         public void PlanePicked(MediaColor color) => Apply(color, true);
-        public void HueChanged(object a, RoutedPropertyChangedEventArgs<double> b)
+        public void HueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             // Skips the echo from Apply setting hue.Value; only a user drag moves the plane's hue.
             if (synchronizing) return;
@@ -161,7 +161,7 @@ public partial class PlayerWindow : Window
     {
         public MediaColor color;
         public AccentPickerState picker = null!;
-        public void Click(object a, RoutedEventArgs b) => picker.Apply(color, true);
+        public void Click(object sender, RoutedEventArgs e) => picker.Apply(color, true);
     }
 
     private sealed class FavoriteDragState
@@ -199,7 +199,7 @@ public partial class PlayerWindow : Window
             owner.P.Presets[name] = (float[])owner.P.Eq.Clone(); owner.store.Save(); owner.BuildEqualizer(name);
         }
         public void Refresh() { graph.Update(owner.P.Eq, owner.P.EqEnabled, owner.audio.EqualizerSampleRate); power.Content = owner.P.EqEnabled ? owner.T("●  EQ aan", "●  EQ on") : owner.T("○  EQ uit", "○  EQ off"); power.Foreground = owner.P.EqEnabled ? owner.AccentText : owner.Muted; power.BorderBrush = owner.P.EqEnabled ? owner.Accent : owner.Line; Tip(power, (string)power.Content); }
-        public void PowerClicked(object a, RoutedEventArgs b) { owner.P.EqEnabled = !owner.P.EqEnabled; owner.ApplySound(); owner.SaveSoon(); Refresh(); }
+        public void PowerClicked(object sender, RoutedEventArgs e) { owner.P.EqEnabled = !owner.P.EqEnabled; owner.ApplySound(); owner.SaveSoon(); Refresh(); }
         public void SetBand(int band, double value) => sliders[band].Value = value;
         public void LoadValues(float[] values)
         {
@@ -219,7 +219,7 @@ public partial class PlayerWindow : Window
             preset.SelectedIndex = 0;
             LoadValues(FactoryEq["Flat"]);
         }
-        public void PresetChanged(object a, SelectionChangedEventArgs b)
+        public void PresetChanged(object sender, SelectionChangedEventArgs e)
         {
             // Index 0 means no preset, so presetValues is offset by one from the combo box index.
             if (preset.SelectedIndex <= 0) return;
@@ -240,7 +240,7 @@ public partial class PlayerWindow : Window
         /// gives "-2".
         /// </summary>
         public void ShowGain(double gain) => readout.Text = gain.ToString("+0.#;-0.#;0", CultureInfo.InvariantCulture);
-        public void SliderChanged(object a, RoutedPropertyChangedEventArgs<double> b)
+        public void SliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             ShowGain(slider.Value);
             // The gain is stored before the loading check so preset loads still update P.Eq band

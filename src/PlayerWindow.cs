@@ -58,13 +58,13 @@ using System.Globalization; using System.Diagnostics; using System.Windows; usin
     if (localPath != null && a.Duration is { } currentDuration)
       trackDuration = currentDuration;
     SyncSeekTimeline();
-    string? deviceTime = localPath != null && trackDuration is { } duration ? DurationText(duration) : null;
+    string? durationLabel = localPath != null && trackDuration is { } duration ? DurationText(duration) : null;
     string line = a.Track.Length > 0 ? a.Track : "●  " + state;
-    PlayerState.Text = deviceTime == null ? line : line + " · " + deviceTime;
+    PlayerState.Text = durationLabel == null ? line : line + " · " + durationLabel;
     PlayerState.Foreground = a.State == PlayState.Playing ? AccentText : Muted;
         NowStation.Text = PlayerName.Text;
     NowTrack.Text = a.Track;
-    List<string> details = [state]; if (deviceTime != null) details.Add(T("Duur", "Duration") + " " + deviceTime); if (a.Codec.Length > 0) details.Add(a.Codec); if (a.Bitrate > 0) details.Add($"{a.Bitrate} kbps"); if (a.Rate > 0) details.Add($"{a.Rate / 1000.0:0.###} kHz"); if (a.Channels > 0) details.Add(a.Channels == 1 ? "Mono" : a.Channels == 2 ? "Stereo" : $"{a.Channels} ch"); if (a.BufferMs > 0) details.Add($"{a.BufferMs:0} ms buffer");
+    List<string> details = [state]; if (durationLabel != null) details.Add(T("Duur", "Duration") + " " + durationLabel); if (a.Codec.Length > 0) details.Add(a.Codec); if (a.Bitrate > 0) details.Add($"{a.Bitrate} kbps"); if (a.Rate > 0) details.Add($"{a.Rate / 1000.0:0.###} kHz"); if (a.Channels > 0) details.Add(a.Channels == 1 ? "Mono" : a.Channels == 2 ? "Stereo" : $"{a.Channels} ch"); if (a.BufferMs > 0) details.Add($"{a.BufferMs:0} ms buffer");
         if (localPath == null && Uri.TryCreate(a.Url, UriKind.Absolute, out Uri? link)) details.Add(link.Host);
         NowQuality.Text = string.Join("  ·  ", details);
     UpdateWindowsMedia(a);

@@ -112,8 +112,8 @@ sealed class Spectrum : FrameworkElement
 				float raw = 0; for (int bin = start; bin < end; bin++) raw = Math.Max(raw, fft[bin * channels + Math.Min(ch, channels - 1)]);
 				// Maps dB onto 0..1: -73 dB and below give 0, and -3 dB and above give 1, e.g. raw
 				// 0.01 at sensitivity 1 is -40 dB, so (-40 + 73) / 70 ≈ 0.47.
-				double target2 = Math.Clamp(((20 * Math.Log10(Math.Max(1e-6, raw) * p.Sensitivity)) + 73) / 70, 0, 1);
-				smooth[ch, i] = smooth[ch, i] * p.Smoothing + target2 * (1 - p.Smoothing);
+				double level = Math.Clamp(((20 * Math.Log10(Math.Max(1e-6, raw) * p.Sensitivity)) + 73) / 70, 0, 1);
+				smooth[ch, i] = smooth[ch, i] * p.Smoothing + level * (1 - p.Smoothing);
 				// Peaks follow a rise at once but fall linearly by 0.025 × Falloff per frame.
 				peak[ch, i] = Math.Max(smooth[ch, i], peak[ch, i] - .025 * p.Falloff);
 			}
@@ -191,13 +191,13 @@ sealed class Spectrum : FrameworkElement
 				if (mode == "Analog")
 				{
 					var pivot = new Point(w * (.25 + ch * .5), h * .82);
-					Point Point2(double f, double fraction)
+					Point DialPoint(double f, double fraction)
 					{
 						double angle = Math.PI * (1.15 + f * .7);
 						return pivot + new Vector(Math.Cos(angle) * w * .24, Math.Sin(angle) * h * .65) * fraction;
 					}
-					for (int i = 0; i <= 10; i++) dc.DrawLine(trace, Point2(i / 10.0, .88), Point2(i / 10.0, 1));
-					dc.DrawLine(halo, pivot, Point2(rms[ch], 1)); dc.DrawLine(trace, pivot, Point2(rms[ch], 1));
+					for (int i = 0; i <= 10; i++) dc.DrawLine(trace, DialPoint(i / 10.0, .88), DialPoint(i / 10.0, 1));
+					dc.DrawLine(halo, pivot, DialPoint(rms[ch], 1)); dc.DrawLine(trace, pivot, DialPoint(rms[ch], 1));
 					dc.DrawEllipse(ink, null, pivot, 4, 4);
 				}
 				else
