@@ -272,7 +272,7 @@ public partial class PlayerWindow : Window
         }
         else
         {
-            compact = false; Topmost = false; MinHeight = 760; MinWidth = 540; ResizeMode = ResizeMode.CanResize; Height = Math.Max(MinHeight, priorBounds.Height); Width = Math.Max(MinWidth, priorBounds.Width);
+            compact = false; Topmost = false; MinHeight = NormalMinimumHeight; MinWidth = 540; ResizeMode = ResizeMode.CanResize; Height = Math.Max(MinHeight, priorBounds.Height); Width = Math.Max(MinWidth, priorBounds.Width);
             // The saved position is reused only if it is not left of or above the virtual screen's
             // origin.
             if (priorBounds.Left >= SystemParameters.VirtualScreenLeft && priorBounds.Top >= SystemParameters.VirtualScreenTop) { Left = priorBounds.Left; Top = priorBounds.Top; }

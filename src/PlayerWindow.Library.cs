@@ -100,7 +100,7 @@ public partial class PlayerWindow : Window
     void SetCatalogRows(int firstStation = 0)
     {
         var rows = catalogResults.Chunk(catalogColumns).ToArray();
-        StationGrid.RowHeight = CardHeight + 9;
+        StationGrid.RowHeight = CardHeight + TileGap;
         StationGrid.ItemsSource = rows;
         if (firstStation == 0) { CatalogScroll?.ScrollToTop(); return; }
         // The offset is applied after layout at Loaded priority; the ReferenceEquals check skips
@@ -108,7 +108,7 @@ public partial class PlayerWindow : Window
         Dispatcher.BeginInvoke(() =>
         {
             if (ReferenceEquals(StationGrid.ItemsSource, rows))
-                CatalogScroll?.ScrollToVerticalOffset(firstStation / catalogColumns * (CardHeight + 9));
+                CatalogScroll?.ScrollToVerticalOffset(firstStation / catalogColumns * (CardHeight + TileGap));
         }, System.Windows.Threading.DispatcherPriority.Loaded);
     }
     void StationRowLoaded(object sender, System.Windows.RoutedEventArgs e)
@@ -135,7 +135,7 @@ public partial class PlayerWindow : Window
     void PageBy(int change) { pageIndex += change; RenderLibrary(); }
     Border Card(Station s, CancellationToken? artworkToken = null)
     {
-        var frame = new Border { Width = fittedCardWidth > 0 ? fittedCardWidth : CardWidth, Height = CardHeight, CornerRadius = new System.Windows.CornerRadius(11), Padding = new System.Windows.Thickness(7), Margin = new System.Windows.Thickness { Right = 9, Bottom = 9 }, Background = Surface("Panel"), BorderBrush = Line, BorderThickness = new System.Windows.Thickness(1) };
+        var frame = new Border { Width = fittedCardWidth > 0 ? fittedCardWidth : CardWidth, Height = CardHeight, CornerRadius = new System.Windows.CornerRadius(11), Padding = new System.Windows.Thickness(7), Margin = new System.Windows.Thickness { Right = TileGap, Bottom = TileGap }, Background = Surface("Panel"), BorderBrush = Line, BorderThickness = new System.Windows.Thickness(1) };
         var body = new Grid();
         body.ColumnDefinitions.Add(new ColumnDefinition());
         body.ColumnDefinitions.Add(new ColumnDefinition { Width = System.Windows.GridLength.Auto });

@@ -111,7 +111,7 @@ public partial class PlayerWindow
     {
         this.store = store;
         InitializeComponent();
-        MinHeight = 760;
+        MinHeight = NormalMinimumHeight;
         palette = new PlayerPalette(Resources);
         var version = typeof(PlayerWindow).Assembly.GetName().Version!;
         VersionStamp.Text = "v" + version.ToString(version.Build > 0 ? 3 : 2);
@@ -286,7 +286,7 @@ public partial class PlayerWindow
         }
         // Above 760 px of window height the cover grows one pixel per pixel, capped at 176.
         // Example: a height of 820 gives 160.
-        TrackCoverFrame.Width = TrackCoverFrame.Height = narrow ? 54 : Math.Clamp(100 + ActualHeight - 760, 100, 176);
+        TrackCoverFrame.Width = TrackCoverFrame.Height = narrow ? 54 : Math.Clamp(100 + ActualHeight - NormalMinimumHeight, 100, 176);
         MiniHost.Visibility = full || !compact && ActualWidth < 845 || WindowState == WindowState.Minimized
             ? Visibility.Collapsed
             : Visibility.Visible;
@@ -300,8 +300,8 @@ public partial class PlayerWindow
     {
         // Each card takes 9 px of margin. Example: 700 x 330 with 211 x 101 cards gives 3 columns
         // x 2 rows = 6, and the result is capped to 1..180.
-        var columns = Math.Max(1, (int)(width / (cardWidth + 9)));
-        var rows = Math.Max(1, (int)(height / (cardHeight + 9)));
+        var columns = Math.Max(1, (int)(width / (cardWidth + TileGap)));
+        var rows = Math.Max(1, (int)(height / (cardHeight + TileGap)));
         return Math.Clamp(columns * rows, 1, 180);
     }
 
@@ -319,10 +319,10 @@ public partial class PlayerWindow
             // On the continuous list the vertical scrollbar width is reserved so that columns
             // don't jump when the scrollbar appears.
             var width = Math.Max(1, host.ActualWidth - (ContinuousLibrary ? SystemParameters.VerticalScrollBarWidth : 1));
-            var columns = Math.Max(1, (int)(width / (CardWidth + 9)));
+            var columns = Math.Max(1, (int)(width / (CardWidth + TileGap)));
             // The leftover width is spread across the cards. Example: width 700 gives 3 columns
             // and cards of floor(233.33) - 9 = 224 px.
-            fittedCardWidth = Math.Max(1, Math.Floor(width / columns) - 9);
+            fittedCardWidth = Math.Max(1, Math.Floor(width / columns) - TileGap);
             foreach (var card in visible) card.Frame.Width = fittedCardWidth;
             if (ContinuousLibrary)
             {
@@ -330,7 +330,7 @@ public partial class PlayerWindow
                 // The index of the first visible item is worked out with the old column count
                 // before it changes, so that after re-flowing the list stays near the same
                 // station.
-                var first = (int)((CatalogScroll?.VerticalOffset ?? 0) / (CardHeight + 9)) * catalogColumns;
+                var first = (int)((CatalogScroll?.VerticalOffset ?? 0) / (CardHeight + TileGap)) * catalogColumns;
                 catalogColumns = columns;
                 SetCatalogRows(first);
                 return;

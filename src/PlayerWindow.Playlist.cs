@@ -480,7 +480,7 @@ public partial class PlayerWindow : Window
             return;
         }
         // Opens at most 5000 audio files.
-        var media = AudioPaths(paths).Take(5000).ToList();
+        var media = AudioPaths(paths).Take(LocalPlaylist.Limit).ToList();
         if (media.Count == 0)
             return;
         NewPlaylist(Path.GetFileNameWithoutExtension(media[0]), media, false);

@@ -68,7 +68,7 @@ public partial class PlayerWindow : Window
             // A drop is offered only when the source allows copying, the target holds fewer than
             // 5000 tracks, and at least one dropped path passes LocalPlaylist.IsAudio; otherwise
             // the cursor shows no-drop.
-            var accepted = (e.AllowedEffects & DragDropEffects.Copy) != 0 && target.Tracks.Count < 5000 && DroppedFiles(e.Data).Any(LocalPlaylist.IsAudio);
+            var accepted = (e.AllowedEffects & DragDropEffects.Copy) != 0 && target.Tracks.Count < LocalPlaylist.Limit && DroppedFiles(e.Data).Any(LocalPlaylist.IsAudio);
             e.Effects = accepted ? DragDropEffects.Copy : DragDropEffects.None;
             // The border highlight is shown only while the playlist page is open, but DragLeave
             // and Drop always reset it to Line.

@@ -347,7 +347,7 @@ public partial class PlayerWindow : Window
         var before = tab.Tracks.Count;
         // Each playlist is capped at 5000 tracks; files beyond the free space are dropped
         // silently. Take with a zero or negative count adds nothing.
-        tab.Tracks.AddRange(AudioPaths(paths).Take(5000 - before));
+        tab.Tracks.AddRange(AudioPaths(paths).Take(LocalPlaylist.Limit - before));
         if (tab.Tracks.Count != before)
         {
             // A shuffled playlist must add the new tracks to its shuffle order, or they would
