@@ -137,7 +137,7 @@ internal sealed partial class RadioEngine : IAsyncDisposable
     {
         lock (sync)
         {
-            if (!LocalPlaylist.PathComparer.Equals(last is { } file ? file.File : null, path) || status.State is PlayState.Idle or PlayState.Failed || ReadFilePosition() is not { } seconds) return null;
+            if (!LocalPlaylist.PathComparer.Equals(last?.File, path) || status.State is PlayState.Idle or PlayState.Failed || ReadFilePosition() is not { } seconds) return null;
             return (status.State, seconds);
         }
     }

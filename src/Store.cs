@@ -119,8 +119,7 @@ public sealed class Store
         {
             try
             {
-                var catalogs=await Task.WhenAll(Fetch(mirror,"search?bitrateMin=0&limit=8000",token));
-                var rows=catalogs.SelectMany(x=>x).ToArray();
+                var rows=await Fetch(mirror,"search?bitrateMin=0&limit=8000",token);
                 // Saved favourites are appended after the filter so a favourite is never dropped
                 // from the catalog, and DistinctBy keeps the first copy of each id.
                 var all=rows.Where(Accept).Concat(rows.Where(s=>saved.Contains(s.Id))).DistinctBy(s=>s.Id).ToArray();

@@ -33,8 +33,8 @@ public sealed class TubeLamp : FrameworkElement
             dc.DrawEllipse(halo, null, new Point(17, 21), 17, 21);
         }
         var glass = new LinearGradientBrush(
-            lit ? Brush(76, 42, 22).Color : Brush(31, 43, 41).Color,
-            lit ? Brush(31, 19, 15).Color : Brush(13, 20, 19).Color, 0);
+            lit ? Color.FromRgb(76, 42, 22) : Color.FromRgb(31, 43, 41),
+            lit ? Color.FromRgb(31, 19, 15) : Color.FromRgb(13, 20, 19), 0);
         dc.DrawRoundedRectangle(glass, line, new Rect(8, 4, 18, 28), 6, 6);
         dc.DrawLine(new Pen(Brush(147, 156, 149), .7), new Point(11, 10), new Point(11, 23));
         var filament = new Pen(lit ? Brush(255, 198, 93) : Brush(103, 104, 89), lit ? 1.5 : .8);
