@@ -72,7 +72,7 @@ public sealed class LocalPlaylistTests : IDisposable
             BinaryPrimitives.WriteInt32LittleEndian(header, 70_000);
             await pipe.WriteAsync(header);
             // Writing on until the receiver hangs up starts the next launch only after this one is dropped.
-            await Assert.ThrowsAsync<IOException>(async () => { while (true) await pipe.WriteAsync(new byte[1024]); });
+            await Assert.ThrowsAsync<IOException>(async () => { while (true) await pipe.WriteAsync(new byte[1024]); }).WaitAsync(TimeSpan.FromSeconds(10));
         }
         await MediaLaunch.Send([track, "--switch", "readme.txt"], endpoint);
         Assert.Equal([track], await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
